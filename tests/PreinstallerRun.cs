@@ -27,8 +27,9 @@ public abstract class PreinstallerRun : IDisposable
         return Path.Combine(Folder, file);
     }
 
-    // Runs a preinstaller the way a user does, through mono, and returns its exit code and
-    // everything printed, its own output and that of the installer it started.
+    // Runs a preinstaller the way a user does, through mono, and returns its exit code and what was
+    // printed, by it and by the installer it started. Standard error is left out: under Xvfb, mono's
+    // X11 layer at times warns there about the X locale.
     internal static (int ExitCode, string Output) Run(string exe, string[] args, params (string Name, string Value)[] environment)
     {
         return Execute("mono", args.Prepend(exe), environment);
@@ -36,7 +37,7 @@ public abstract class PreinstallerRun : IDisposable
 
     internal static (int ExitCode, string Output) Execute(string program, IEnumerable<string> args, params (string Name, string Value)[] environment)
     {
-        ProcessStartInfo startInfo = new ProcessStartInfo(program) { RedirectStandardOutput = true, RedirectStandardError = true };
+        ProcessStartInfo startInfo = new ProcessStartInfo(program) { RedirectStandardOutput = true };
         foreach (string arg in args)
         {
             startInfo.ArgumentList.Add(arg);
@@ -48,14 +49,13 @@ public abstract class PreinstallerRun : IDisposable
         using (Process process = Process.Start(startInfo))
         {
             Task<string> output = process.StandardOutput.ReadToEndAsync();
-            Task<string> errors = process.StandardError.ReadToEndAsync();
             // A run that hangs, on a window nobody answers say, fails the test instead of stalling it.
             if (!process.WaitForExit(60000))
             {
                 process.Kill(true);
                 Assert.Fail(program + " did not exit");
             }
-            return (process.ExitCode, (output.Result + errors.Result).Trim());
+            return (process.ExitCode, output.Result.Trim());
         }
     }
 }
