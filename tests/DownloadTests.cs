@@ -13,7 +13,6 @@ using Xunit;
 // tests of one class run one at a time, so only one server holds the port.
 public class DownloadTests : PreinstallerRun
 {
-    private static readonly byte[] Installer = File.ReadAllBytes(Path.Combine(StandInBuild, "SelsalinDesktop.exe"));
     private readonly string temp;
 
     public DownloadTests()
@@ -25,13 +24,6 @@ public class DownloadTests : PreinstallerRun
     private (int ExitCode, string Output) RunInTemp(string exe, params string[] args)
     {
         return Run(exe, args, ("TMPDIR", temp), ("STANDIN_EXIT_CODE", "6"));
-    }
-
-    private static byte[] ChangedInstaller()
-    {
-        byte[] bytes = (byte[])Installer.Clone();
-        bytes[bytes.Length / 2] ^= 1;
-        return bytes;
     }
 
     [Fact]

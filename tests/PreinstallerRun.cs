@@ -12,6 +12,7 @@ public abstract class PreinstallerRun : IDisposable
     internal const string StartedWith = "SelsalinDesktop [/SELSALINPROGRAM=109] [/SELSALINPROGRAMNAME=Pracownia Ortopedyczna]";
     internal static readonly string Root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", ".."));
     internal static readonly string StandInBuild = Path.Combine(Root, "stubs", "StandInPackage", "bin", "Debug", "net48");
+    internal static readonly byte[] Installer = File.ReadAllBytes(Path.Combine(StandInBuild, "SelsalinDesktop.exe"));
 
     // Each test gets a fresh folder for the preinstaller and, where it needs it, the installer.
     internal readonly string Folder = Directory.CreateTempSubdirectory("preinstaller-test-").FullName;
@@ -25,6 +26,13 @@ public abstract class PreinstallerRun : IDisposable
     {
         File.Copy(Path.Combine(StandInBuild, file), Path.Combine(Folder, file));
         return Path.Combine(Folder, file);
+    }
+
+    internal static byte[] ChangedInstaller()
+    {
+        byte[] bytes = (byte[])Installer.Clone();
+        bytes[bytes.Length / 2] ^= 1;
+        return bytes;
     }
 
     // Runs a preinstaller the way a user does, through mono, and returns its exit code and what was

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using Xunit;
 
 public class PreinstallerTests : PreinstallerRun
@@ -29,13 +30,9 @@ public class PreinstallerTests : PreinstallerRun
         Assert.Equal((1, ""), Run(exe, new[] { "--verify" }));
         string setup = Copy("SelsalinDesktop.exe");
         Assert.Equal((0, ""), Run(exe, new[] { "--verify" }));
-        byte[] bytes = File.ReadAllBytes(setup);
-        bytes[bytes.Length / 2] ^= 1;
-        File.WriteAllBytes(setup, bytes);
+        File.WriteAllBytes(setup, ChangedInstaller());
         Assert.Equal((1, ""), Run(exe, new[] { "--verify" }));
-        bytes[bytes.Length / 2] ^= 1;
-        File.WriteAllBytes(setup, bytes);
-        File.AppendAllText(setup, "x");
+        File.WriteAllBytes(setup, Installer.Append((byte)'x').ToArray());
         Assert.Equal((1, ""), Run(exe, new[] { "--verify" }));
     }
 }
