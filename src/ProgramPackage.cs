@@ -1,5 +1,3 @@
-using System.Security.Cryptography;
-
 internal static class ProgramPackage
 {
     internal const int Id = 109;
